@@ -1,0 +1,147 @@
+using System.Data;
+using Dapper;
+using Landevio.Shared.Enums;
+using Landevio.Shared.Interfaces;
+using Landevio.Shared.Models;
+using Microsoft.Data.SqlClient;
+
+namespace Landevio.Connectors.Pusula;
+
+public partial class PusulaConnector : IErpConnector
+{
+    public async Task<List<UnifiedUnbarcodedStock>> GetUnbarcodedStockAsync()
+    {
+        await using var conn = Open();
+        await conn.OpenAsync();
+
+        bool hasBakiye = await TableExistsAsync(conn, "Bakiye");
+        bool hasMalzeme = await TableExistsAsync(conn, "Malzeme");
+
+        if (!hasBakiye || !hasMalzeme)
+            return new();
+
+        // ── Detect Bakiye columns --------------------------------------------
+        var bakiyeCols = (await conn.QueryAsync<string>(
+            "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='Bakiye'")
+        ).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        var malzemeCols = (await conn.QueryAsync<string>(
+            "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='Malzeme'")
+        ).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        // Without both columns no balance can be computed, so no rows are read.
+        if (!bakiyeCols.Contains("borc") || !bakiyeCols.Contains("Alacak"))
+            return new();
+
+        // Native PK
+        var pkCol = bakiyeCols.Contains("BakiyeID") ? "BakiyeID" :
+                    bakiyeCols.Contains("ID")       ? "ID" : "borc";
+        // MaterialCode join key
+        var bakiyeMaterialCode = bakiyeCols.Contains("MalzemeKodu") ? "b.MalzemeKodu" :
+                                 bakiyeCols.Contains("mlzkodu")     ? "b.mlzkodu" : null;
+        // Name
+        var malzemeName = malzemeCols.Contains("MalzemeAdi") ? "m.MalzemeAdi" :
+                          malzemeCols.Contains("mlzAdi")     ? "m.mlzAdi" : "'Bilinmeyen'";
+        // Join key on Malzeme side
+        var malzemeMaterialCode = malzemeCols.Contains("MalzemeKodu") ? "m.MalzemeKodu" :
+                                  malzemeCols.Contains("mlzkodu")     ? "m.mlzkodu" : null;
+        // Karat
+        var karatExpr = malzemeCols.Contains("Ayar") ? "m.Ayar" :
+                        malzemeCols.Contains("ayar") ? "m.ayar" : "NULL";
+        // Currency (Bakiye.Dovcinsi — optional, defaults to HAS)
+        var currencyExpr = bakiyeCols.Contains("Dovcinsi") ? "b.Dovcinsi" :
+                           bakiyeCols.Contains("dovcinsi") ? "b.dovcinsi" : "'HAS'";
+
+        // Both sides need a material code column for the join. Otherwise the result is empty.
+        if (bakiyeMaterialCode == null || malzemeMaterialCode == null)
+            return new();
+
+        // Every interpolated name is one of the fixed literals chosen above, never raw
+        // INFORMATION_SCHEMA text. Balance is debit minus credit, e.g. 12.5 - 4.25 = 8.25 g. Zero
+        // rows are dropped and negative ones are kept.
+        var sql = $@"
+SELECT
+    CAST({pkCol} AS NVARCHAR(50))                    AS ExternalId,
+    ISNULL({malzemeName}, 'Bilinmeyen')                  AS MaterialName,
+    {bakiyeMaterialCode}                                        AS MaterialCode,
+    CAST((b.borc - b.Alacak) AS DECIMAL(18,4))            AS BalanceGram,
+    {karatExpr}                                               AS Ayar,
+    {currencyExpr}                                           AS Currency,
+    GETDATE()                                               AS LastModified
+FROM Bakiye b
+INNER JOIN Malzeme m ON {malzemeMaterialCode} = {bakiyeMaterialCode}
+WHERE (b.borc - b.Alacak) <> 0
+ORDER BY {malzemeName}";
+
+        // Any query or mapping failure returns an empty list, the same result as having no stock.
+        try
+        {
+            var rows = await conn.QueryAsync(sql);
+            // Ayar becomes null unless the column value is an int, so a text karat never reaches
+            // the result.
+            return rows.Select(r => new UnifiedUnbarcodedStock
+            {
+                ExternalId   = r.ExternalId?.ToString() ?? "",
+                MaterialName = (string)r.MaterialName,
+                MaterialCode = r.MaterialCode?.ToString(),
+                BalanceGram  = (decimal)r.BalanceGram,
+                Ayar         = r.Ayar as int?,
+                Currency     = r.Currency?.ToString(),
+                LastModified = (DateTime)r.LastModified
+            }).ToList();
+        }
+        catch { return new(); }
+    }
+
+    // ─── Helpers ─────────────────────────────────────────────────────────
+
+    private static int ParseKarat(string? ayar)
+    {
+        if (string.IsNullOrWhiteSpace(ayar)) return 0;
+        // A failed parse leaves v at 0, so "22K" gives 22 while "22 ayar" gives 0.
+        int.TryParse(ayar.Replace("K","").Replace("k","").Replace(" ","").Trim(), out int v);
+        return v;
+    }
+
+    private static string? NullIfEmpty(string? s) =>
+        string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+
+    /// <summary>
+    /// Null and unrecognised codes both fall through to Cash.
+    /// </summary>
+    private static PaymentType ParsePaymentType(string? currency) =>
+        currency?.ToUpperInvariant() switch
+        {
+            "KK" or "KREDIKARTI" => PaymentType.CreditCard,
+            "GR" or "HAS"        => PaymentType.GoldBarter,
+            "USD" or "EUR"       => PaymentType.ForeignCurrency,
+            "EFT" or "HAVALE"    => PaymentType.BankTransfer,
+            _                    => PaymentType.Cash
+        };
+
+    private static ProductCategory MapCategory(string? grupAdi)
+    {
+        // Null, empty or whitespace-only names map to Diger.
+        if (string.IsNullOrWhiteSpace(grupAdi)) return ProductCategory.Diger;
+        // Invariant upper-casing turns a lowercase i into a dotless I, so the dotted forms below
+        // only match text already written with İ.
+        var g = grupAdi.ToUpperInvariant().Trim();
+        if (g.Contains("YUZ") || g.Contains("YÜZ"))               return ProductCategory.Yuzuk;
+        if (g.Contains("BILEZIK") || g.Contains("BİLEZİK"))       return ProductCategory.Bilezik;
+        if (g.Contains("KELEPCE") || g.Contains("KELEPÇE"))        return ProductCategory.Kelepce;
+        if (g.Contains("HALHAL"))                                  return ProductCategory.Halhal;
+        if (g.Contains("KUP") || g.Contains("KÜP"))               return ProductCategory.Kupe;
+        if (g.Contains("KOLYE UC") || g.Contains("KOLYE UÇ"))      return ProductCategory.KolyeUcu;
+        if (g.Contains("ZINCIR") || g.Contains("ZİNCİR"))          return ProductCategory.Zincir;
+        // Must stay after the KOLYE UC check, because "KOLYE UC" also contains "KOL" and would
+        // otherwise map to Kol.
+        if (g.Contains("KOL"))                                     return ProductCategory.Kol;
+        if (g.Contains("SET") || g.Contains("TAKIM"))              return ProductCategory.Set;
+        if (g.Contains("CEYREK") || g.Contains("ÇEYREK") ||
+            g.Contains("YARIM") || g.Contains("TAM") ||
+            g.Contains("CUMHURIYET") || g.Contains("RESAT"))       return ProductCategory.Sikke;
+        if (g.Contains("GRAM") || g.Contains("KULCE") || g.Contains("KÜLÇE")) return ProductCategory.Bulyon;
+        if (g.Contains("SAAT"))                                    return ProductCategory.Saat;
+        return ProductCategory.Diger;
+    }
+}
