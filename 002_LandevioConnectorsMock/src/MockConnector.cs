@@ -18,9 +18,9 @@ public class MockConnector : IErpConnector
 
     private static readonly List<UnifiedProduct> _products =
     [
-        new() { ExternalId = "P001", Name = "22K Bilezik 14gr", Category = ProductCategory.Bilezik, Karat = 22, WeightGram = 14m, CostPrice = 28000m, SalePrice = 32000m, IsInStock = true, StockQuantity = 3, LastModified = _today.AddDays(-30) },
-        new() { ExternalId = "P002", Name = "14K Yüzük Taşlı", Category = ProductCategory.Yuzuk, Karat = 14, WeightGram = 4.2m, CostPrice = 8500m, SalePrice = 11000m, IsInStock = true, StockQuantity = 7, LastModified = _today.AddDays(-30) },
-        new() { ExternalId = "P003", Name = "Çeyrek Altın", Category = ProductCategory.Ceyrek, Karat = 22, WeightGram = 1.75m, CostPrice = 3800m, SalePrice = 4100m, IsInStock = true, StockQuantity = 15, LastModified = _today.AddDays(-30) },
+        new() { ExternalId = "P001", Name = "22K Bilezik 14gr", Category = ProductCategory.Bracelet, Karat = 22, WeightGram = 14m, CostPrice = 28000m, SalePrice = 32000m, IsInStock = true, StockQuantity = 3, LastModified = _today.AddDays(-30) },
+        new() { ExternalId = "P002", Name = "14K Yüzük Taşlı", Category = ProductCategory.Ring, Karat = 14, WeightGram = 4.2m, CostPrice = 8500m, SalePrice = 11000m, IsInStock = true, StockQuantity = 7, LastModified = _today.AddDays(-30) },
+        new() { ExternalId = "P003", Name = "Çeyrek Altın", Category = ProductCategory.GoldCoin, Karat = 22, WeightGram = 1.75m, CostPrice = 3800m, SalePrice = 4100m, IsInStock = true, StockQuantity = 15, LastModified = _today.AddDays(-30) },
     ];
 
     /// <summary>
@@ -29,9 +29,9 @@ public class MockConnector : IErpConnector
     /// </summary>
     private static readonly List<UnifiedSale> _sales =
     [
-        new() { ExternalId = "S001", SaleDate = _today.AddHours(10), CustomerName = "Ahmet Yılmaz", StaffName = "Mehmet", TotalAmountTL = 32000m, PaymentType = PaymentType.Nakit, LastModified = _today.AddHours(10) },
-        new() { ExternalId = "S002", SaleDate = _today.AddHours(14), CustomerName = "Fatma Kaya", StaffName = "Ayşe", TotalAmountTL = 11000m, PaymentType = PaymentType.KrediKarti, LastModified = _today.AddHours(14) },
-        new() { ExternalId = "S003", SaleDate = _today.AddDays(-3), CustomerName = "Mehmet Demir", StaffName = "Mehmet", TotalAmountTL = 4100m, PaymentType = PaymentType.Nakit, LastModified = _today.AddDays(-3) },
+        new() { ExternalId = "S001", SaleDate = _today.AddHours(10), CustomerName = "Ahmet Yılmaz", StaffName = "Mehmet", TotalAmountTL = 32000m, PaymentType = PaymentType.Cash, LastModified = _today.AddHours(10) },
+        new() { ExternalId = "S002", SaleDate = _today.AddHours(14), CustomerName = "Fatma Kaya", StaffName = "Ayşe", TotalAmountTL = 11000m, PaymentType = PaymentType.CreditCard, LastModified = _today.AddHours(14) },
+        new() { ExternalId = "S003", SaleDate = _today.AddDays(-3), CustomerName = "Mehmet Demir", StaffName = "Mehmet", TotalAmountTL = 4100m, PaymentType = PaymentType.Cash, LastModified = _today.AddDays(-3) },
     ];
 
     /// <summary>

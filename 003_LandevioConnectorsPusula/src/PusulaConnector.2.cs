@@ -78,7 +78,7 @@ ORDER BY a.Stok_ID";
             SalePrice        = (decimal)r.SalePrice,
             IsInStock        = true,
             StockQuantity    = (int)r.StockQty,
-            ProductType      = (int)r.ozelUrun != 0 ? ProductType.Manual : ProductType.Standard,
+            ProductType      = (int)r.ozelUrun != 0 ? ProductType.Special : ProductType.Gold,
             BrandName        = (string)r.BrandName,
             CreatedAt        = r.CreatedAt as DateTime?,
             LastModified     = r.LastModified ?? DateTime.Now

@@ -60,7 +60,7 @@ ORDER BY f.firmaTipi, f.firmaTanimi");
             {
                 ExternalId      = $"BAL_{b.Name}",
                 TransactionDate = date,
-                Type            = TransactionType.ManualEntry,
+                Type            = TransactionType.Balance,
                 Description     = $"{b.Type}: {b.Name}",
                 Amount          = balance,
                 Currency        = currency

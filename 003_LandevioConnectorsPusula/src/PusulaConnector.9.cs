@@ -113,35 +113,35 @@ ORDER BY {malzemeName}";
         currency?.ToUpperInvariant() switch
         {
             "KK" or "KREDIKARTI" => PaymentType.CreditCard,
-            "GR" or "HAS"        => PaymentType.GoldBarter,
-            "USD" or "EUR"       => PaymentType.ForeignCurrency,
+            "GR" or "HAS"        => PaymentType.GoldExchange,
+            "USD" or "EUR"       => PaymentType.Foreign,
             "EFT" or "HAVALE"    => PaymentType.BankTransfer,
             _                    => PaymentType.Cash
         };
 
     private static ProductCategory MapCategory(string? grupAdi)
     {
-        // Null, empty or whitespace-only names map to Diger.
-        if (string.IsNullOrWhiteSpace(grupAdi)) return ProductCategory.Diger;
+        // Null, empty or whitespace-only names map to Other.
+        if (string.IsNullOrWhiteSpace(grupAdi)) return ProductCategory.Other;
         // Invariant upper-casing turns a lowercase i into a dotless I, so the dotted forms below
         // only match text already written with İ.
         var g = grupAdi.ToUpperInvariant().Trim();
-        if (g.Contains("YUZ") || g.Contains("YÜZ"))               return ProductCategory.Yuzuk;
-        if (g.Contains("BILEZIK") || g.Contains("BİLEZİK"))       return ProductCategory.Bilezik;
-        if (g.Contains("KELEPCE") || g.Contains("KELEPÇE"))        return ProductCategory.Kelepce;
-        if (g.Contains("HALHAL"))                                  return ProductCategory.Halhal;
-        if (g.Contains("KUP") || g.Contains("KÜP"))               return ProductCategory.Kupe;
-        if (g.Contains("KOLYE UC") || g.Contains("KOLYE UÇ"))      return ProductCategory.KolyeUcu;
-        if (g.Contains("ZINCIR") || g.Contains("ZİNCİR"))          return ProductCategory.Zincir;
+        if (g.Contains("YUZ") || g.Contains("YÜZ"))               return ProductCategory.Ring;
+        if (g.Contains("BILEZIK") || g.Contains("BİLEZİK"))       return ProductCategory.Bracelet;
+        if (g.Contains("KELEPCE") || g.Contains("KELEPÇE"))        return ProductCategory.Bangle;
+        if (g.Contains("HALHAL"))                                  return ProductCategory.Anklet;
+        if (g.Contains("KUP") || g.Contains("KÜP"))               return ProductCategory.Earring;
+        if (g.Contains("KOLYE UC") || g.Contains("KOLYE UÇ"))      return ProductCategory.Pendant;
+        if (g.Contains("ZINCIR") || g.Contains("ZİNCİR"))          return ProductCategory.Chain;
         // Must stay after the KOLYE UC check, because "KOLYE UC" also contains "KOL" and would
-        // otherwise map to Kol.
-        if (g.Contains("KOL"))                                     return ProductCategory.Kol;
+        // otherwise map to Necklace.
+        if (g.Contains("KOL"))                                     return ProductCategory.Necklace;
         if (g.Contains("SET") || g.Contains("TAKIM"))              return ProductCategory.Set;
         if (g.Contains("CEYREK") || g.Contains("ÇEYREK") ||
             g.Contains("YARIM") || g.Contains("TAM") ||
-            g.Contains("CUMHURIYET") || g.Contains("RESAT"))       return ProductCategory.Sikke;
-        if (g.Contains("GRAM") || g.Contains("KULCE") || g.Contains("KÜLÇE")) return ProductCategory.Bulyon;
-        if (g.Contains("SAAT"))                                    return ProductCategory.Saat;
-        return ProductCategory.Diger;
+            g.Contains("CUMHURIYET") || g.Contains("RESAT"))       return ProductCategory.GoldCoin;
+        if (g.Contains("GRAM") || g.Contains("KULCE") || g.Contains("KÜLÇE")) return ProductCategory.GoldBar;
+        if (g.Contains("SAAT"))                                    return ProductCategory.Watch;
+        return ProductCategory.Other;
     }
 }

@@ -71,6 +71,14 @@ public class LocalCache : IDisposable
         await cmd.ExecuteNonQueryAsync();
     }
 
+    /// <summary>Deletes the delta cursor, so the next sync is a full one.</summary>
+    public async Task ClearLastSyncTimeAsync()
+    {
+        using var cmd = _conn.CreateCommand();
+        cmd.CommandText = "DELETE FROM sync_state WHERE key = 'last_sync'";
+        await cmd.ExecuteNonQueryAsync();
+    }
+
     public async Task EnqueuePayloadAsync(SyncPayload payload)
     {
         var json = JsonSerializer.Serialize(payload);
