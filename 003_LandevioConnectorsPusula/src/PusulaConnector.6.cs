@@ -27,8 +27,8 @@ public partial class PusulaConnector : IErpConnector
             ? await conn.QueryAsync<dynamic>("""
                 SELECT
                     aFiyat_Tip      AS Name,
-                    aFiyat_Fiyat    AS BuyPrice,
-                    aFiyat_Alis     AS SellPrice,
+                    aFiyat_Fiyat    AS SellPrice,
+                    aFiyat_Alis     AS BuyPrice,
                     aFiyat_DovCinsi AS Currency
                 FROM AltinFiyatlari
                 ORDER BY AFiyat_Sira
