@@ -32,7 +32,7 @@ public class PusulaConnectorTests
 
         var foreign = await Pusula("Muhasebe").TestConnectionAsync();
         Assert.False(foreign.Success);
-        Assert.StartsWith("Pusula tabloları bulunamadı: AAStok, CarHrk, Firma, Grup.", foreign.ErrorMessage);
+        Assert.StartsWith("Pusula tabloları bulunamadı: AAStok, CarHrk, Firma.", foreign.ErrorMessage);
 
         var closed = await ConnectorFactory.Create(new AgentConfig
         {

@@ -15,7 +15,7 @@ public sealed class SqlServerFixture : IDisposable
         var pusula = File.ReadAllLines(Path.Combine(ProgramRun.Root, "stubs", "SqlServer", "data", "Pusula.sql"));
         File.WriteAllLines(Path.Combine(data, "Pusula.sql"), pusula);
         File.WriteAllLines(Path.Combine(data, "PusulaNoStaff.sql"), pusula.Where(l => !l.Contains(" HanTez ")));
-        File.WriteAllText(Path.Combine(data, "Muhasebe.sql"), "CREATE TABLE Fatura (FaturaID INT, Tutar DECIMAL(18,2)); INSERT INTO Fatura VALUES (1, 100.50);");
+        File.WriteAllText(Path.Combine(data, "Muhasebe.sql"), "CREATE TABLE Grup (grup_Kodu INT, grup_Adi NVARCHAR(50)); CREATE TABLE Tamir (TamirID INT); CREATE TABLE Fatura (FaturaID INT, Tutar DECIMAL(18,2));");
         _server = ProgramRun.SqlServer(Port, data);
     }
 
