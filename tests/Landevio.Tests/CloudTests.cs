@@ -102,6 +102,21 @@ public class CloudTests
     }
 
     [Fact]
+    public void An_unreachable_licence_server_is_asked_again()
+    {
+        using var agent = new ProgramRun("001_LandevioAgent", "Landevio.Agent.dll", "", new()
+        {
+            ["Agent__CloudApiUrl"] = $"http://127.0.0.1:{TestSupport.FreePort()}",
+            ["Agent__ErpType"] = "Mock",
+            ["Agent__SyncIntervalSeconds"] = "1",
+        });
+
+        Assert.False(agent.WaitForExit(TimeSpan.FromSeconds(6)), agent.Output);
+        Assert.True(agent.Output.Split("License server unreachable").Length > 2, agent.Output);
+        Assert.DoesNotContain("sync starting", agent.Output);
+    }
+
+    [Fact]
     public async Task Self_update_applies_only_a_newer_well_formed_release()
     {
         var port = TestSupport.FreePort();

@@ -20,8 +20,13 @@ public class SyncEngineTests
         Assert.NotNull(await cache.GetLastSyncTimeAsync());
         await engine.RunDeltaSyncAsync(CancellationToken.None);
 
+        // The nightly full sync clears the cursor before its cycle.
+        await cache.ClearLastSyncTimeAsync();
+        await engine.RunDeltaSyncAsync(CancellationToken.None);
+
         var queued = await cache.GetUnsentPayloadsAsync();
-        Assert.Equal(2, queued.Count);
+        Assert.Equal(3, queued.Count);
+        Assert.Equal(SyncType.Full, queued[2].Payload.Type);
         var full = queued[0].Payload;
         Assert.Equal(SyncType.Full, full.Type);
         Assert.Equal("shop-1", full.TenantId);
@@ -36,9 +41,23 @@ public class SyncEngineTests
         Assert.Equal(2, full.UnbarcodedStock!.Count);
         Assert.Equal(SyncType.Delta, queued[1].Payload.Type);
 
-        // The first payload was tried by both flushes, the second by one.
+        // Each flush tried every payload still queued.
         var rows = TestSupport.Query(dir, "SELECT retry_count, last_error FROM sync_queue ORDER BY id");
-        Assert.Equal(new long[] { 2, 1 }, rows.Select(r => (long)r[0]!));
+        Assert.Equal(new long[] { 3, 2, 1 }, rows.Select(r => (long)r[0]!));
         Assert.All(rows, r => Assert.Equal("Cloud returned non-success status", r[1]));
+    }
+
+    [Fact]
+    public async Task Mock_reads_filter_by_date_and_answer_every_table()
+    {
+        var mock = ConnectorFactory.Create(new AgentConfig { ErpType = "Mock" });
+        var test = await mock.TestConnectionAsync();
+        Assert.True(test.Success);
+        Assert.Equal(3, test.ProductCount);
+        Assert.Equal(new[] { "S001", "S002" }, (await mock.GetSalesAsync(DateTime.Today)).Select(s => s.ExternalId));
+        Assert.Empty(await mock.GetProductsAsync(DateTime.Today));
+        var rates = await mock.GetGoldRatesAsync();
+        Assert.All(rates.GoldPrices, g => Assert.True(g.BuyPrice < g.SellPrice));
+        Assert.Equal(2, rates.ForexRates.Count);
     }
 }
