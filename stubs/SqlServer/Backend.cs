@@ -162,7 +162,7 @@ public sealed class Backend : IDisposable
             }
             return (results, null);
         }
-        catch (Exception ex) when (ex is SqliteException or FormatException or InvalidCastException)
+        catch (SqliteException ex)
         {
             return (results, ex.Message);
         }

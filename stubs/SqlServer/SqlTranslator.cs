@@ -130,9 +130,7 @@ public static class SqlTranslator
         for (var i = 0; i < t.Count; i++)
         {
             var n = Next(t, i);
-            if (t[i].Kind == K.Word && (t[i].Text is "N" or "n") && i + 1 < t.Count && t[i + 1].Kind == K.Str)
-                Set(i, "");
-            else if (Is(t[i], "ISNULL") && At(t, n, "("))
+            if (Is(t[i], "ISNULL") && At(t, n, "("))
                 Set(i, "IFNULL");
             else if (Is(t[i], "dbo") && At(t, n, "."))
             {

@@ -203,7 +203,7 @@ public sealed class TdsReader(byte[] data, int position)
         var type = Byte();
         switch (type)
         {
-            case 0x26 or 0x68 or 0x6D or 0x6F or 0x24: // INTN, BITN, FLTN, DATETIMN, GUID
+            case 0x26 or 0x68 or 0x6F: // INTN, BITN, DATETIMN
             {
                 Byte();
                 var len = Byte();
@@ -213,8 +213,6 @@ public sealed class TdsReader(byte[] data, int position)
                 {
                     0x26 => len switch { 1 => (long)b[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(b), 4 => BinaryPrimitives.ReadInt32LittleEndian(b), _ => BinaryPrimitives.ReadInt64LittleEndian(b) },
                     0x68 => b[0] != 0,
-                    0x6D => len == 4 ? BinaryPrimitives.ReadSingleLittleEndian(b) : BinaryPrimitives.ReadDoubleLittleEndian(b),
-                    0x24 => new Guid(b).ToString(),
                     _ => len == 8
                         ? new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadInt32LittleEndian(b)).AddMilliseconds(Math.Round(BinaryPrimitives.ReadUInt32LittleEndian(b[4..]) / 0.3))
                         : new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadUInt16LittleEndian(b)).AddMinutes(BinaryPrimitives.ReadUInt16LittleEndian(b[2..]))
@@ -231,21 +229,10 @@ public sealed class TdsReader(byte[] data, int position)
                 var value = (decimal)magnitude / (decimal)BigInteger.Pow(10, scale);
                 return sign == 0 ? -value : value;
             }
-            case 0x28 or 0x2A: // DATEN, DATETIME2N
-            {
-                var scale = type == 0x2A ? Byte() : 0;
-                var len = Byte();
-                if (len == 0) return null;
-                var b = Bytes(len);
-                long time = 0;
-                for (var i = len - 4; i >= 0 && type == 0x2A; i--) time = time * 256 + b[i];
-                var days = b[len - 3] | b[len - 2] << 8 | b[len - 1] << 16;
-                return new DateTime(1, 1, 1).AddDays(days).AddTicks(time * (long)Math.Pow(10, 7 - scale));
-            }
-            case 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5: // NVARCHAR, NCHAR, VARCHAR, CHAR, VARBINARY
+            case 0xE7 or 0xEF: // NVARCHAR, NCHAR
             {
                 var max = UShort();
-                if (type != 0xA5) Bytes(5);
+                Bytes(5);
                 byte[]? raw;
                 if (max == 0xFFFF)
                 {
@@ -261,16 +248,15 @@ public sealed class TdsReader(byte[] data, int position)
                     if (len == 0xFFFF) return null;
                     raw = Bytes(len).ToArray();
                 }
-                return type switch { 0xE7 or 0xEF => Encoding.Unicode.GetString(raw), 0xA5 => raw, _ => Encoding.Latin1.GetString(raw) };
+                return Encoding.Unicode.GetString(raw);
             }
-            case 0x63 or 0x23: // NTEXT, TEXT (SqlClient's form for statements over 4000 characters)
+            case 0x63: // NTEXT, SqlClient's form for statements over 4000 characters
             {
                 Bytes(4);
                 Bytes(5);
                 var len = (int)BinaryPrimitives.ReadUInt32LittleEndian(Bytes(4));
                 if (len == -1) return null;
-                var raw = Bytes(len);
-                return type == 0x63 ? Encoding.Unicode.GetString(raw) : Encoding.Latin1.GetString(raw);
+                return Encoding.Unicode.GetString(Bytes(len));
             }
             default:
                 throw new NotSupportedException($"TDS parameter type 0x{type:X2}");
