@@ -68,17 +68,28 @@ public static class SqlTranslator
     }
 
     /// <summary>Splits a batch into statements at the semicolons outside parentheses.</summary>
-    public static List<List<Tok>> Statements(string sql)
+    public static List<List<Tok>> Statements(string sql) =>
+        Split(Tokenize(sql), ";", _ => false).Where(s => s.Any(t => t.Kind != K.Space)).ToList();
+
+    /// <summary>How far a token opens (1) or closes (-1) parentheses.</summary>
+    private static int Nesting(Tok t) => t.Kind != K.Sym ? 0 : t.Text == "(" ? 1 : t.Text == ")" ? -1 : 0;
+
+    /// <summary>
+    /// Splits tokens at each separator outside parentheses, up to the first token outside them that
+    /// stop accepts.
+    /// </summary>
+    private static List<List<Tok>> Split(IEnumerable<Tok> tokens, string separator, Func<Tok, bool> stop)
     {
-        var result = new List<List<Tok>> { new() };
+        var parts = new List<List<Tok>> { new() };
         var depth = 0;
-        foreach (var t in Tokenize(sql))
+        foreach (var t in tokens)
         {
-            if (t.Kind == K.Sym) depth += t.Text == "(" ? 1 : t.Text == ")" ? -1 : 0;
-            if (t.Kind == K.Sym && t.Text == ";" && depth == 0) result.Add(new());
-            else result[^1].Add(t);
+            depth += Nesting(t);
+            if (depth == 0 && stop(t)) break;
+            if (depth == 0 && t.Kind == K.Sym && t.Text == separator) parts.Add(new());
+            else parts[^1].Add(t);
         }
-        return result.Where(s => s.Any(t => t.Kind != K.Space)).ToList();
+        return parts;
     }
 
     private static bool Is(Tok t, string text) => t.Kind != K.Str && t.Text.Equals(text, StringComparison.OrdinalIgnoreCase);
@@ -102,11 +113,7 @@ public static class SqlTranslator
     {
         var depth = 0;
         for (var i = open; i < t.Count; i++)
-        {
-            if (t[i].Kind != K.Sym) continue;
-            if (t[i].Text == "(") depth++;
-            else if (t[i].Text == ")" && --depth == 0) return i;
-        }
+            if ((depth += Nesting(t[i])) == 0 && i > open) return i;
         return t.Count - 1;
     }
 
@@ -116,8 +123,8 @@ public static class SqlTranslator
         int depth = 0, found = -1;
         for (var i = from; i < to; i++)
         {
-            if (t[i].Kind == K.Sym) depth += t[i].Text == "(" ? 1 : t[i].Text == ")" ? -1 : 0;
-            else if (depth == 0 && Is(t[i], "AS")) found = i;
+            depth += Nesting(t[i]);
+            if (depth == 0 && Is(t[i], "AS")) found = i;
         }
         return found;
     }
@@ -163,12 +170,7 @@ public static class SqlTranslator
                 var count = t[Next(t, n)].Text;
                 Set(Next(t, n), ""); Set(n, "");
                 int depth = 0, end = i;
-                for (; end < t.Count; end++)
-                {
-                    if (t[end].Kind != K.Sym) continue;
-                    if (t[end].Text == "(") depth++;
-                    else if (t[end].Text == ")" && --depth < 0) break;
-                }
+                while (end < t.Count && (depth += Nesting(t[end])) >= 0) end++;
                 t.Insert(end, new Tok(K.Word, $" LIMIT {count} "));
             }
         }
@@ -208,18 +210,10 @@ public static class SqlTranslator
         }
 
         // The select list: top-level items up to FROM.
-        var items = new List<List<Tok>> { new() };
-        var depth = 0;
         var k = select + 1;
         if (At(t, k, "DISTINCT")) k++;
         if (At(t, k, "TOP")) k += 2;
-        for (; k < t.Count; k++)
-        {
-            if (t[k].Kind == K.Sym) depth += t[k].Text == "(" ? 1 : t[k].Text == ")" ? -1 : 0;
-            if (depth == 0 && (Is(t[k], "FROM") || Is(t[k], "UNION") || Is(t[k], "ORDER") || Is(t[k], "WHERE"))) break;
-            if (depth == 0 && t[k].Text == ",") items.Add(new());
-            else items[^1].Add(t[k]);
-        }
+        var items = Split(t.Skip(k), ",", x => Is(x, "FROM") || Is(x, "UNION") || Is(x, "ORDER") || Is(x, "WHERE"));
 
         ColType? Column(string? alias, string name)
         {
@@ -243,17 +237,7 @@ public static class SqlTranslator
                 return asAt < 0 ? null : FromDeclared(string.Concat(e.Skip(asAt + 1).Take(e.Count - asAt - 2).Select(x => x.Text)));
             }
             if (Is(e[0], "ISNULL") || Is(e[0], "IFNULL") || Is(e[0], "COALESCE"))
-            {
-                var d = 0;
-                var first = new List<Tok>();
-                foreach (var x in e.Skip(2).Take(e.Count - 3))
-                {
-                    if (x.Kind == K.Sym) d += x.Text == "(" ? 1 : x.Text == ")" ? -1 : 0;
-                    if (d == 0 && x.Text == ",") break;
-                    first.Add(x);
-                }
-                return TypeOf(first);
-            }
+                return TypeOf(Split(e.Skip(2).Take(e.Count - 3), ",", _ => false)[0]);
             return null;
         }
 
