@@ -117,9 +117,9 @@ WHERE c.HrkTip IN (355, 498)
 
         // The ORDER BY follows the UNION, so it sorts the combined result, newest first.
         var sql = barkodlu + barkodsuz + "\nORDER BY SaleDate DESC, SaleId";
-        // changedSince is compared against the sale date cast to DATE, so any time part of the
-        // sale date is ignored. A null value returns every sale.
-        var rows = await conn.QueryAsync(sql, new { changedSince });
+        // changedSince is compared by its date against the sale date cast to DATE, so any time part
+        // of either is ignored. A null value returns every sale.
+        var rows = await conn.QueryAsync(sql, new { changedSince = changedSince?.Date });
 
         var saleMap = new Dictionary<string, UnifiedSale>();
 
@@ -146,7 +146,7 @@ WHERE c.HrkTip IN (355, 498)
                 // same key only add items and totals.
                 sale = new UnifiedSale
                 {
-                    ExternalId    = saleId!,
+                    ExternalId    = key,
                     SaleDate      = (DateTime)r.SaleDate,
                     CustomerName  = (string)r.CustomerName,
                     StaffName     = (string)r.StaffName,
@@ -158,14 +158,14 @@ WHERE c.HrkTip IN (355, 498)
                 saleMap[key] = sale;
             }
 
-            // Cost is taken as read and is not multiplied by the sign.
+            // Cost is taken as read and is not multiplied by the sign; the profit is.
             decimal gram   = (decimal)r.Gram * sign;
             decimal amtHAS = (decimal)r.AmountHAS * sign;
             decimal amtTL  = (decimal)r.AmountTL * sign;
             decimal costHAS= (decimal)r.CostHAS;
-            // Profit is the signed HAS amount minus the cost. For example, 10 HAS sold at a cost
-            // of 8 HAS gives 2.
-            decimal profit = amtHAS - costHAS;
+            // Profit is the signed margin. For example, 10 HAS sold at a cost of 8 HAS gives 2,
+            // and its return gives -2.
+            decimal profit = amtHAS - costHAS * sign;
 
             sale.Items.Add(new UnifiedSaleItem
             {

@@ -46,7 +46,7 @@ ORDER BY c.CariTrh DESC";
         // The connection stays open until the method returns; rows are materialised by ToList
         // before disposal.
         await using var conn = Open();
-        var rows = await conn.QueryAsync(sql, new { changedSince });
+        var rows = await conn.QueryAsync(sql, new { changedSince = changedSince?.Date });
 
         return rows.Select(r =>
         {

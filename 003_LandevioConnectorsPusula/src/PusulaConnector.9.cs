@@ -33,9 +33,9 @@ public partial class PusulaConnector : IErpConnector
         if (!bakiyeCols.Contains("borc") || !bakiyeCols.Contains("Alacak"))
             return new();
 
-        // Native PK
-        var pkCol = bakiyeCols.Contains("BakiyeID") ? "BakiyeID" :
-                    bakiyeCols.Contains("ID")       ? "ID" : "borc";
+        // Native PK, else the material code (below)
+        var pkCol = bakiyeCols.Contains("BakiyeID") ? "b.BakiyeID" :
+                    bakiyeCols.Contains("ID")       ? "b.ID" : null;
         // MaterialCode join key
         var bakiyeMaterialCode = bakiyeCols.Contains("MalzemeKodu") ? "b.MalzemeKodu" :
                                  bakiyeCols.Contains("mlzkodu")     ? "b.mlzkodu" : null;
@@ -61,7 +61,7 @@ public partial class PusulaConnector : IErpConnector
         // rows are dropped and negative ones are kept.
         var sql = $@"
 SELECT
-    CAST({pkCol} AS NVARCHAR(50))                    AS ExternalId,
+    CAST({pkCol ?? bakiyeMaterialCode} AS NVARCHAR(50)) AS ExternalId,
     ISNULL({malzemeName}, 'Bilinmeyen')                  AS MaterialName,
     {bakiyeMaterialCode}                                        AS MaterialCode,
     CAST((b.borc - b.Alacak) AS DECIMAL(18,4))            AS BalanceGram,
@@ -71,26 +71,22 @@ SELECT
 FROM Bakiye b
 INNER JOIN Malzeme m ON {malzemeMaterialCode} = {bakiyeMaterialCode}
 WHERE (b.borc - b.Alacak) <> 0
-ORDER BY {malzemeName}";
+ORDER BY MaterialName";
 
-        // Any query or mapping failure returns an empty list, the same result as having no stock.
-        try
+        // A query or mapping failure reaches the caller, so it is not mistaken for having no stock.
+        var rows = await conn.QueryAsync(sql);
+        // Ayar becomes null unless the column value is an int, so a text karat never reaches
+        // the result.
+        return rows.Select(r => new UnifiedUnbarcodedStock
         {
-            var rows = await conn.QueryAsync(sql);
-            // Ayar becomes null unless the column value is an int, so a text karat never reaches
-            // the result.
-            return rows.Select(r => new UnifiedUnbarcodedStock
-            {
-                ExternalId   = r.ExternalId?.ToString() ?? "",
-                MaterialName = (string)r.MaterialName,
-                MaterialCode = r.MaterialCode?.ToString(),
-                BalanceGram  = (decimal)r.BalanceGram,
-                Ayar         = r.Ayar as int?,
-                Currency     = r.Currency?.ToString(),
-                LastModified = (DateTime)r.LastModified
-            }).ToList();
-        }
-        catch { return new(); }
+            ExternalId   = r.ExternalId?.ToString() ?? "",
+            MaterialName = (string)r.MaterialName,
+            MaterialCode = r.MaterialCode?.ToString(),
+            BalanceGram  = (decimal)r.BalanceGram,
+            Ayar         = r.Ayar as int?,
+            Currency     = r.Currency?.ToString(),
+            LastModified = (DateTime)r.LastModified
+        }).ToList();
     }
 
     // ─── Helpers ─────────────────────────────────────────────────────────

@@ -73,9 +73,8 @@ public partial class PusulaConnector
             """;
 
         // The rows are dynamic, so the mapping below depends on the SQL column aliases. The
-        // changedSince filter compares only the date part, so a time of day on the argument drops
-        // that whole day.
-        var rows = await conn.QueryAsync(sql, new { changedSince });
+        // changedSince filter compares only the date part, so the whole day of the argument is read.
+        var rows = await conn.QueryAsync(sql, new { changedSince = changedSince?.Date });
 
         return rows.Select(r => new UnifiedReturn
         {

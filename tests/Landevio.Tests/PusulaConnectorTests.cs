@@ -67,7 +67,7 @@ public class PusulaConnectorTests
     public async Task Sales_join_lines_keep_unbarcoded_apart_and_net_returns()
     {
         var sales = await Pusula().GetSalesAsync();
-        Assert.Equal(new[] { "5003", "5002", "5004", "5001" }, sales.Select(s => s.ExternalId));
+        Assert.Equal(new[] { "5003", "5002", "UB_5004_5", "5001" }, sales.Select(s => s.ExternalId));
 
         var twoLines = sales.Single(s => s.ExternalId == "5001");
         Assert.Equal(2, twoLines.Items.Count);
@@ -78,16 +78,17 @@ public class PusulaConnectorTests
         Assert.Equal(PaymentType.CreditCard, card.PaymentType);
         Assert.Equal(3.08m, card.Items[0].CostHAS); // 250 USD at 37.00 TL, in HAS at 3000 TL
 
-        var loose = sales.Single(s => s.ExternalId == "5004").Items.Single();
+        var loose = sales.Single(s => s.ExternalId == "UB_5004_5").Items.Single();
         Assert.True(loose.IsUnbarcoded);
         Assert.Equal(("HURDA", "22 Ayar Hurda", 22, 4.5m), (loose.UnbarcodedCategory, loose.ProductName, loose.Karat, loose.CostHAS));
-        Assert.Equal(PaymentType.GoldExchange, sales.Single(s => s.ExternalId == "5004").PaymentType);
+        Assert.Equal(PaymentType.GoldExchange, sales.Single(s => s.ExternalId == "UB_5004_5").PaymentType);
 
         var refund = sales.Single(s => s.ExternalId == "5003");
         Assert.True(refund.IsCancelled);
-        Assert.Equal((-30000m, -10m, -1, -19.5m), (refund.TotalAmountTL, refund.TotalAmountHAS, refund.Items[0].Quantity, refund.ProfitHAS));
+        Assert.Equal((-30000m, -10m, -1, -0.5m), (refund.TotalAmountTL, refund.TotalAmountHAS, refund.Items[0].Quantity, refund.ProfitHAS));
 
-        Assert.DoesNotContain(await Pusula().GetSalesAsync(Day2), s => s.ExternalId == "5001");
+        // A cursor taken during the day still reads that whole day.
+        Assert.Equal(new[] { "5003", "5002", "UB_5004_5" }, (await Pusula().GetSalesAsync(Day2.AddHours(15))).Select(s => s.ExternalId));
     }
 
     [Fact]
@@ -151,6 +152,7 @@ public class PusulaConnectorTests
         Assert.Equal(new[] { ("SupplierReturn", "Altın Toptan A.Ş.", (string?)null), ("CustomerReturn", "Ahmet Yılmaz", "Mehmet Kaya") },
             returns.Select(r => (r.ReturnType, r.CounterpartyName!, r.StaffName)));
         Assert.Equal((10m, 30000m, 22), (returns[1].AmountHAS, returns[1].AmountTL, returns[1].Karat));
+        Assert.Equal(2, (await Pusula().GetReturnsAsync(Day2.AddHours(15))).Count);
     }
 
     [Fact]
@@ -159,7 +161,7 @@ public class PusulaConnectorTests
         var moves = await Pusula().GetWholesalerTransactionsAsync();
         Assert.Equal(new[] { ("Return", 9.5m), ("Purchase", 14m), ("Payment", 16.6667m) }, moves.Select(m => (m.TransactionType, m.AmountHAS)));
         Assert.Equal(50000m, moves[2].AmountTL);
-        Assert.Equal(new[] { "12" }, (await Pusula().GetWholesalerTransactionsAsync(Day2)).Select(m => m.ExternalId));
+        Assert.Equal(new[] { "12" }, (await Pusula().GetWholesalerTransactionsAsync(Day2.AddHours(18))).Select(m => m.ExternalId));
     }
 
     [Fact]
@@ -168,6 +170,8 @@ public class PusulaConnectorTests
         var stock = await Pusula().GetUnbarcodedStockAsync();
         Assert.Equal(new[] { ("22 Ayar Hurda", 100m, (int?)22, "HAS"), ("24 Ayar Külçe Parça", 17.25m, 24, "GR") },
             stock.Select(s => (s.MaterialName, s.BalanceGram, s.Ayar, s.Currency!)));
+        // Without a BakiyeID or ID column the material code identifies the balance.
+        Assert.Equal(new[] { "101", "103" }, (await Pusula("PusulaNoStaff").GetUnbarcodedStockAsync()).Select(s => s.ExternalId));
     }
 
     [Fact]
