@@ -145,6 +145,7 @@ public class CloudTests
 
         Release("9.0.0");
         Assert.True(await AutoUpdater.CheckAndApplyAsync(cloud, NullLogger.Instance));
-        Assert.Equal("9.0.0", File.ReadAllText(Path.Combine(Path.GetTempPath(), "LandevioAgent-Update", "Landevio.Agent.dll")));
+        var extracted = Directory.GetDirectories(Path.GetTempPath(), "LandevioAgent-Update*").MaxBy(Directory.GetCreationTimeUtc)!;
+        Assert.Equal("9.0.0", File.ReadAllText(Path.Combine(extracted, "LandevioAgent-Update", "Landevio.Agent.dll")));
     }
 }

@@ -44,8 +44,10 @@ public static class AutoUpdater
 
             // İndir
             logger.LogInformation("İndiriliyor: {Url}", update.DownloadUrl);
-            var tempZip = Path.Combine(Path.GetTempPath(), "LandevioAgent-Update.zip");
-            var tempExtract = Path.Combine(Path.GetTempPath(), "LandevioAgent-Update");
+            // A new folder with a random name, so no other user can have placed or swapped its files
+            var tempDir = Directory.CreateTempSubdirectory("LandevioAgent-Update").FullName;
+            var tempZip = Path.Combine(tempDir, "LandevioAgent-Update.zip");
+            var tempExtract = Path.Combine(tempDir, "LandevioAgent-Update");
 
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             var bytes = await http.GetByteArrayAsync(update.DownloadUrl);
@@ -74,7 +76,7 @@ $dst = '{installDir.TrimEnd('\\').Replace("'", "''")}'
 Copy-Item ""$src\*"" ""$dst\"" -Recurse -Force -ErrorAction SilentlyContinue
 Start-Service -Name ""LandevioAgent"" -ErrorAction SilentlyContinue";
 
-            var psPath = Path.Combine(Path.GetTempPath(), "LandevioAgent-Update.ps1");
+            var psPath = Path.Combine(tempDir, "LandevioAgent-Update.ps1");
             await File.WriteAllTextAsync(psPath, psScript);
 
             var psi = new System.Diagnostics.ProcessStartInfo
