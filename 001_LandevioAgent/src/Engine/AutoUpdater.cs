@@ -54,8 +54,7 @@ public static class AutoUpdater
             await File.WriteAllBytesAsync(tempZip, bytes);
             logger.LogInformation("İndirildi ({Size} KB).", bytes.Length / 1024);
 
-            // Temizle + Aç
-            if (Directory.Exists(tempExtract)) Directory.Delete(tempExtract, true);
+            // Aç (tempDir yeni, temizlenecek bir şey yok)
             ZipFile.ExtractToDirectory(tempZip, tempExtract);
 
             // Publish dizinini bul
