@@ -64,19 +64,21 @@ public class CloudTests
     }
 
     [Fact]
-    public async Task Health_check_follows_the_cloud_and_errors_are_reported_to_it()
+    public async Task Health_check_follows_the_cloud_and_a_failed_cycle_is_reported_to_it()
     {
         var port = TestSupport.FreePort();
         var stub = TestSupport.TempDir();
-        var (_, _, cloud, _, _) = Agent(port);
+        var (config, cache, cloud, _, _) = Agent(port);
         Assert.False(await cloud.HealthCheckAsync());
 
         using var cloudRun = ProgramRun.Cloud(port, stub);
         Assert.True(await cloud.HealthCheckAsync());
-        await cloud.ReportSyncErrorAsync("ERP unreachable");
+        config.ErpType = "Pusula";
+        config.ErpConnectionString = $"Server=127.0.0.1,{TestSupport.FreePort()};Database=Pusula;User Id=sa;Password=;Encrypt=False;Connect Timeout=2";
+        await new SyncEngine(ConnectorFactory.Create(config), cache, cloud, config, NullLogger<SyncEngine>.Instance).RunDeltaSyncAsync(CancellationToken.None);
 
         var report = Assert.Single(Received(stub, "error")).GetProperty("body");
-        Assert.Equal("ERP unreachable", report.GetProperty("error").GetString());
+        Assert.Contains("SQL Server", report.GetProperty("error").GetString());
         Assert.Equal(AgentConfig.AgentVersion, report.GetProperty("agentVersion").GetString());
     }
 

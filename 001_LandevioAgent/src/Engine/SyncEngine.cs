@@ -113,8 +113,9 @@ public class SyncEngine
         catch (Exception ex)
         {
             // Swallowed so the caller's loop keeps running; lastSync is unchanged and the next
-            // cycle fetches the same window again.
+            // cycle fetches the same window again. The cloud is told of the failure.
             _logger.LogError(ex, "Delta sync failed");
+            await _cloud.ReportSyncErrorAsync(ex.Message);
             // Don't throw — next cycle will retry
         }
     }
