@@ -89,7 +89,7 @@ public class CloudTests
         var stub = TestSupport.TempDir();
         using var cloudRun = ProgramRun.Cloud(port, stub);
 
-        using var agent = new ProgramRun("001_LandevioAgent", "Landevio.Agent.dll", "", new()
+        using var agent = new ProgramRun("Landevio.Agent", "Landevio.Agent.dll", "", new()
         {
             ["Agent__CloudApiUrl"] = $"http://127.0.0.1:{port}",
             ["Agent__ErpType"] = "Mock",
@@ -106,7 +106,7 @@ public class CloudTests
     [Fact]
     public void An_unreachable_licence_server_is_asked_again()
     {
-        using var agent = new ProgramRun("001_LandevioAgent", "Landevio.Agent.dll", "", new()
+        using var agent = new ProgramRun("Landevio.Agent", "Landevio.Agent.dll", "", new()
         {
             ["Agent__CloudApiUrl"] = $"http://127.0.0.1:{TestSupport.FreePort()}",
             ["Agent__ErpType"] = "Mock",

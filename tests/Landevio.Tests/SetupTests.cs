@@ -60,7 +60,7 @@ public class SetupTests
     public async Task Setup_saves_a_tested_Pusula_connection_and_nothing_else()
     {
         var settings = Path.Combine(TestSupport.TempDir(), "appsettings.json");
-        File.Copy(Path.Combine(ProgramRun.Root, "001_LandevioAgent", "appsettings.json"), settings);
+        File.Copy(Path.Combine(ProgramRun.Root, "Landevio.Agent", "appsettings.json"), settings);
         var original = File.ReadAllText(settings);
 
         // An empty and an out-of-range pick are asked again; database 3 is Muhasebe, not Pusula.
