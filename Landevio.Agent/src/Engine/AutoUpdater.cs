@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net.Http;
+using Landevio.Agent.Config;
 using Microsoft.Extensions.Logging;
 
 namespace Landevio.Agent.Engine;
@@ -21,7 +22,7 @@ public static class AutoUpdater
                 return false;
             }
 
-            var current = new System.Version("2.2.0");
+            var current = new System.Version(AgentConfig.AgentVersion);
             if (!System.Version.TryParse(update.Version, out var latest))
             {
                 logger.LogWarning("Update check: invalid version format '{V}'", update.Version);
@@ -30,7 +31,7 @@ public static class AutoUpdater
 
             if (latest <= current)
             {
-                logger.LogInformation("Agent güncel — v{V}", "2.2.0");
+                logger.LogInformation("Agent güncel — v{V}", AgentConfig.AgentVersion);
                 return false;
             }
 
