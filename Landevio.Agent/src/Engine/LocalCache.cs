@@ -53,7 +53,7 @@ public class LocalCache : IDisposable
         var result = await cmd.ExecuteScalarAsync();
         // A stored value that will not parse is treated as no prior sync, which makes the next run
         // a full sync.
-        if (result is string json && DateTime.TryParse(json, out var dt))
+        if (result is string text && DateTime.TryParse(text, out var dt))
             return dt;
         return null;
     }
