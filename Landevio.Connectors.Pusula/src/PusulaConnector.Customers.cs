@@ -75,7 +75,7 @@ ORDER BY f.firmaTanimi";
             // null and never "".
             result.Add(new UnifiedCustomer
             {
-                ExternalId = (row.ExternalId?.ToString() ?? ""),
+                ExternalId = row.ExternalId?.ToString() ?? "",
                 FullName = (string)row.FullName,
                 CustomerType = (string)row.FirmType,
                 Phone = NullIfEmpty((string)row.Phone),

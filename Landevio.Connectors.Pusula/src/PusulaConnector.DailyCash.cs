@@ -1,12 +1,8 @@
-using System.Runtime.CompilerServices;
 using Dapper;
-using Landevio.Connectors.Pusula;
 using Landevio.Shared.Enums;
 using Landevio.Shared.Interfaces;
 using Landevio.Shared.Models;
 using Microsoft.Data.SqlClient;
-using Microsoft.CSharp.RuntimeBinder;
-
 
 namespace Landevio.Connectors.Pusula;
 

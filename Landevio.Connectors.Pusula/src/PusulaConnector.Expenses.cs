@@ -25,7 +25,7 @@ public partial class PusulaConnector
             WHERE TABLE_NAME='CarHrk' AND COLUMN_NAME='Aciklama'") > 0;
         // Only this fixed expression is put into the SQL text. The dates still go in as
         // parameters.
-        var AciklamaSelectExpr = hasAciklamaCol
+        var aciklamaSelectExpr = hasAciklamaCol
             ? @"ISNULL(c.Aciklama, '')"
             : "''";
 
@@ -38,7 +38,7 @@ SELECT
     CAST(c.Carinum AS NVARCHAR(50))                     AS ExternalId,
     c.CariTrh                                           AS ExpenseDate,
     f.firmaTanimi                                       AS Category,
-    {AciklamaSelectExpr}                                    AS Description,
+    {aciklamaSelectExpr}                                    AS Description,
     CAST(ABS(c.Tutar) AS DECIMAL(18,4))                AS AmountTL,
     CAST(ABS(c.Tutar_Bil) AS DECIMAL(18,4))            AS AmountHAS,
     c.Dovcinsi                                          AS Currency,

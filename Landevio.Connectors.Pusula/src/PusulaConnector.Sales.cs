@@ -138,7 +138,7 @@ WHERE c.HrkTip IN (355, 498)
             // cannot collide with a barcoded sale of the same id.
             string key = isUnbarcoded
                 ? $"UB_{saleId}_{r.ProductExternalId}"
-                : saleId!;
+                : saleId;
 
             if (!saleMap.TryGetValue(key, out var sale))
             {

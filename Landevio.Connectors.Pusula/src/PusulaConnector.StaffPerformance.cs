@@ -46,21 +46,19 @@ public partial class PusulaConnector : IErpConnector
                 new { from = from.Date, to = to.Date });
             if (rowAgg is null) return [];
 
-            var lst = new List<UnifiedStaffPerformance>();
-            lst.Add(new UnifiedStaffPerformance
+            return [new UnifiedStaffPerformance
             {
                 StaffName = "Tüm Personel",
                 SaleCount = (int)rowAgg.SaleCount,
                 TotalRevenueTL = (decimal)rowAgg.TotalRevenueTL,
                 TotalRevenueHAS = (decimal)rowAgg.TotalRevenueHAS,
                 TotalWeightGram = (decimal)rowAgg.TotalGram,
-                AverageSaleHAS = ((int)rowAgg.SaleCount) > 0
+                AverageSaleHAS = (int)rowAgg.SaleCount > 0
                     ? (decimal)rowAgg.TotalRevenueHAS / (int)rowAgg.SaleCount
                     : 0,
                 PeriodStart = from,
                 PeriodEnd = to,
-            });
-            return lst;
+            }];
         }
 
         const string sqlFull = """

@@ -56,7 +56,6 @@ ORDER BY c.CariTrh DESC";
             // The product join is a LEFT JOIN, so a null Stok_ID means the movement has no
             // product. Code 355 without a product therefore falls through to Purchase.
             bool hasProduct   = r.ProductExternalId != null;
-            decimal amountTl  = (decimal)r.AmountTL;
 
             // 305/306/399/405/406/460/499/500 → Ödeme; 355 + ürün → İade; diğer tüm HrkTip → Alım
             string transType = (hrkTip == "305" || hrkTip == "306" || hrkTip == "399" ||
@@ -82,7 +81,7 @@ ORDER BY c.CariTrh DESC";
                 WeightGram        = r.WeightGram,
                 Karat             = ParseKarat((string)r.Karat),
                 BrandName         = NullIfEmpty((string)r.BrandName),
-                AmountTL          = Math.Abs(amountTl),
+                AmountTL          = Math.Abs((decimal)r.AmountTL),
                 AmountHAS         = Math.Abs((decimal)r.AmountHAS),
                 Currency          = r.Currency,
                 LastModified      = r.LastModified

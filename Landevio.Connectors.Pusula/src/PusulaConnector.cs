@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Linq.Expressions;
 using Dapper;
 using Landevio.Shared.Interfaces;
 using Microsoft.Data.SqlClient;
