@@ -6,9 +6,9 @@ using System.Text.RegularExpressions;
 
 namespace Landevio.Stubs.SqlServer;
 
-public enum K { Space, Word, Str, Num, Param, Sym }
+public enum TokenKind { Space, Word, Str, Num, Param, Sym }
 
-public record struct Tok(K Kind, string Text);
+public record struct Tok(TokenKind Kind, string Text);
 
 /// <summary>A result column's SQL Server type; Scale is used by Decimal only.</summary>
 public record ColType(char Code, int Scale = 0)
@@ -34,33 +34,33 @@ public static class SqlTranslator
         {
             var c = sql[i];
             var start = i;
-            K kind;
-            if (char.IsWhiteSpace(c)) { while (i < sql.Length && char.IsWhiteSpace(sql[i])) i++; kind = K.Space; }
-            else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-') { while (i < sql.Length && sql[i] != '\n') i++; kind = K.Space; }
+            TokenKind kind;
+            if (char.IsWhiteSpace(c)) { while (i < sql.Length && char.IsWhiteSpace(sql[i])) i++; kind = TokenKind.Space; }
+            else if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-') { while (i < sql.Length && sql[i] != '\n') i++; kind = TokenKind.Space; }
             else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
             {
                 var end = sql.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                i = end < 0 ? sql.Length : end + 2; kind = K.Space;
+                i = end < 0 ? sql.Length : end + 2; kind = TokenKind.Space;
             }
             else if (c == '\'')
             {
                 i++;
                 while (i < sql.Length && !(sql[i] == '\'' && (i + 1 >= sql.Length || sql[i + 1] != '\''))) i += sql[i] == '\'' ? 2 : 1;
-                i++; kind = K.Str;
+                i++; kind = TokenKind.Str;
             }
-            else if (c == '[') { i = sql.IndexOf(']', i) + 1; if (i == 0) i = sql.Length; kind = K.Word; }
+            else if (c == '[') { i = sql.IndexOf(']', i) + 1; if (i == 0) i = sql.Length; kind = TokenKind.Word; }
             else if (c == '@' || char.IsLetter(c) || c == '_' || c == '#')
             {
                 i++;
                 while (i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] is '_' or '@' or '#' or '$')) i++;
-                kind = c == '@' ? K.Param : K.Word;
+                kind = c == '@' ? TokenKind.Param : TokenKind.Word;
             }
-            else if (char.IsDigit(c)) { while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++; kind = K.Num; }
+            else if (char.IsDigit(c)) { while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++; kind = TokenKind.Num; }
             else
             {
                 i++;
                 if (i < sql.Length && (c, sql[i]) is ('<', '=') or ('>', '=') or ('<', '>') or ('!', '=') or ('|', '|')) i++;
-                kind = K.Sym;
+                kind = TokenKind.Sym;
             }
             toks.Add(new Tok(kind, sql[start..Math.Min(i, sql.Length)]));
         }
@@ -69,10 +69,10 @@ public static class SqlTranslator
 
     /// <summary>Splits a batch into statements at the semicolons outside parentheses.</summary>
     public static List<List<Tok>> Statements(string sql) =>
-        Split(Tokenize(sql), ";", _ => false).Where(s => s.Any(t => t.Kind != K.Space)).ToList();
+        Split(Tokenize(sql), ";", _ => false).Where(s => s.Any(t => t.Kind != TokenKind.Space)).ToList();
 
     /// <summary>How far a token opens (1) or closes (-1) parentheses.</summary>
-    private static int Nesting(Tok t) => t.Kind != K.Sym ? 0 : t.Text == "(" ? 1 : t.Text == ")" ? -1 : 0;
+    private static int Nesting(Tok t) => t.Kind != TokenKind.Sym ? 0 : t.Text == "(" ? 1 : t.Text == ")" ? -1 : 0;
 
     /// <summary>
     /// Splits tokens at each separator outside parentheses, up to the first token outside them that
@@ -86,23 +86,23 @@ public static class SqlTranslator
         {
             depth += Nesting(t);
             if (depth == 0 && stop(t)) break;
-            if (depth == 0 && t.Kind == K.Sym && t.Text == separator) parts.Add(new());
+            if (depth == 0 && t.Kind == TokenKind.Sym && t.Text == separator) parts.Add(new());
             else parts[^1].Add(t);
         }
         return parts;
     }
 
-    private static bool Is(Tok t, string text) => t.Kind != K.Str && t.Text.Equals(text, StringComparison.OrdinalIgnoreCase);
+    private static bool Is(Tok t, string text) => t.Kind != TokenKind.Str && t.Text.Equals(text, StringComparison.OrdinalIgnoreCase);
 
     private static int Next(List<Tok> t, int i)
     {
-        for (i++; i < t.Count; i++) if (t[i].Kind != K.Space) return i;
+        for (i++; i < t.Count; i++) if (t[i].Kind != TokenKind.Space) return i;
         return t.Count;
     }
 
     private static int Prev(List<Tok> t, int i)
     {
-        for (i--; i >= 0; i--) if (t[i].Kind != K.Space) return i;
+        for (i--; i >= 0; i--) if (t[i].Kind != TokenKind.Space) return i;
         return -1;
     }
 
@@ -152,7 +152,7 @@ public static class SqlTranslator
                 var view = Next(t, n);
                 Set(i, $"{t[i].Text.ToLowerInvariant()}_{t[view].Text.ToLowerInvariant()}"); Set(n, ""); Set(view, "");
             }
-            else if (t[i].Kind == K.Sym && t[i].Text == "+" && (Prev(t, i) >= 0 && t[Prev(t, i)].Kind == K.Str || n < t.Count && t[n].Kind == K.Str))
+            else if (t[i].Kind == TokenKind.Sym && t[i].Text == "+" && (Prev(t, i) >= 0 && t[Prev(t, i)].Kind == TokenKind.Str || n < t.Count && t[n].Kind == TokenKind.Str))
                 Set(i, "||");
             else if (Is(t[i], "CAST") && At(t, n, "("))
             {
@@ -161,17 +161,17 @@ public static class SqlTranslator
                 if (asAt > 0 && At(t, Next(t, asAt), "DATE"))
                 {
                     Set(i, "strftime");
-                    t.Insert(n + 1, new Tok(K.Space, "'%Y-%m-%d 00:00:00', "));
+                    t.Insert(n + 1, new Tok(TokenKind.Space, "'%Y-%m-%d 00:00:00', "));
                     for (var j = asAt + 1; j <= close; j++) Set(j, "");
                 }
             }
-            else if (Is(t[i], "SELECT") && At(t, n, "TOP") && Next(t, n) < t.Count && t[Next(t, n)].Kind == K.Num)
+            else if (Is(t[i], "SELECT") && At(t, n, "TOP") && Next(t, n) < t.Count && t[Next(t, n)].Kind == TokenKind.Num)
             {
                 var count = t[Next(t, n)].Text;
                 Set(Next(t, n), ""); Set(n, "");
                 int depth = 0, end = i;
                 while (end < t.Count && (depth += Nesting(t[end])) >= 0) end++;
-                t.Insert(end, new Tok(K.Word, $" LIMIT {count} "));
+                t.Insert(end, new Tok(TokenKind.Word, $" LIMIT {count} "));
             }
         }
         var sb = new StringBuilder();
@@ -186,7 +186,7 @@ public static class SqlTranslator
     /// </summary>
     public static List<ColType?>? SelectTypes(List<Tok> stmt, Dictionary<string, Dictionary<string, string>> columns)
     {
-        var t = stmt.Where(x => x.Kind != K.Space).ToList();
+        var t = stmt.Where(x => x.Kind != TokenKind.Space).ToList();
         var select = t.FindIndex(x => Is(x, "SELECT"));
         if (select < 0) return null;
 
@@ -206,7 +206,7 @@ public static class SqlTranslator
                 j++;
             }
             if (j < t.Count && Is(t[j], "AS")) j++;
-            if (j < t.Count && t[j].Kind == K.Word && !Keywords.Contains(t[j].Text)) aliases[t[j].Text] = table;
+            if (j < t.Count && t[j].Kind == TokenKind.Word && !Keywords.Contains(t[j].Text)) aliases[t[j].Text] = table;
         }
 
         // The select list: top-level items up to FROM.
@@ -227,8 +227,8 @@ public static class SqlTranslator
         ColType? TypeOf(List<Tok> e)
         {
             if (e.Count == 0) return null;
-            if (e.Count == 1 && e[0].Kind == K.Word) return Column(null, e[0].Text);
-            if (e.Count == 3 && e[1].Text == "." && e[2].Kind == K.Word) return Column(e[0].Text, e[2].Text);
+            if (e.Count == 1 && e[0].Kind == TokenKind.Word) return Column(null, e[0].Text);
+            if (e.Count == 3 && e[1].Text == "." && e[2].Kind == TokenKind.Word) return Column(e[0].Text, e[2].Text);
             if (e.Count < 3 || e[1].Text != "(" || Close(e, 1) != e.Count - 1) return null;
             if (Is(e[0], "COUNT")) return ColType.Int;
             if (Is(e[0], "CAST"))
@@ -244,8 +244,8 @@ public static class SqlTranslator
         return items.Select(item =>
         {
             if (item.Count >= 2 && Is(item[^2], "AS")) item = item[..^2];
-            else if (item.Count >= 2 && item[^1].Kind == K.Word && !Is(item[^1], "END")
-                     && (item[^2].Kind is K.Word or K.Str or K.Num || item[^2].Text == ")"))
+            else if (item.Count >= 2 && item[^1].Kind == TokenKind.Word && !Is(item[^1], "END")
+                     && (item[^2].Kind is TokenKind.Word or TokenKind.Str or TokenKind.Num || item[^2].Text == ")"))
                 item = item[..^1];
             return TypeOf(item);
         }).ToList();
